@@ -50,7 +50,6 @@ int KovanAuthPlusTotal(
     if (cancel && blank(oriDate, 6)) return -8;
     if (cancel && blank(oriAuthNo, 12)) return -9;
 
-    memcpy(rTran, code, 2);
     const char *error = getenv("KOVAN_STANDIN_ERROR");
     if (error && strlen(error) == 4 && strspn(error, "0123456789") == 4)
     {
@@ -72,12 +71,10 @@ int KovanAuthPlusTotal(
     strftime((char *)rTime, 7, "%H%M%S", &local);
     memcpy(rSerial, serial, 12);
     sprintf((char *)rApproval, "%s%06ld", card ? "30" : "50", atol(digits) % 1000000);
-    memcpy(rInstallment, halbu, 2);
     if (card)
     {
         strcpy((char *)rCard, "540926******4821");
         strcpy((char *)rIssue, "STAND-IN CARD");
-        strcpy((char *)rPurchase, "STAND-IN CARD");
     }
     if (!strcmp(code, "S0") || !strcmp(code, "S3"))
     {
