@@ -2,7 +2,6 @@
    behind VPOS PlusLite (a Windows device, not available here). It exports KovanAuthPlusTotal
    with the 42 buffers of the agent's DllImport and fills only what the agent reads back.
    KOVAN_STANDIN_ERROR=<4 digits> answers that error code with no approval number. */
-#include <ctype.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -57,10 +56,8 @@ int KovanAuthPlusTotal(
         return 0;
     }
 
-    char serial[13] = { 0 }, digits[13] = { 0 };
+    char serial[13] = { 0 };
     memcpy(serial, transactionSerial, 12);
-    for (int i = 0, n = 0; serial[i]; i++)
-        if (isdigit((unsigned char)serial[i])) digits[n++] = serial[i];
     time_t now = time(NULL);
     struct tm local;
     localtime_r(&now, &local);
@@ -70,13 +67,13 @@ int KovanAuthPlusTotal(
     strftime((char *)rDate, 7, "%y%m%d", &local);
     strftime((char *)rTime, 7, "%H%M%S", &local);
     memcpy(rSerial, serial, 12);
-    sprintf((char *)rApproval, "%s%06ld", card ? "30" : "50", atol(digits) % 1000000);
+    sprintf((char *)rApproval, "%s%06ld", card ? "30" : "50", atol(serial) % 1000000);
     if (card)
     {
         strcpy((char *)rCard, "540926******4821");
         strcpy((char *)rIssue, "STAND-IN CARD");
     }
-    if (!strcmp(code, "S0") || !strcmp(code, "S3"))
+    if (card && !cancel)
     {
         char name[51];
         snprintf(name, sizeof name, "SIGN_%s_%s.bmp", (char *)rDate, (char *)rApproval);
