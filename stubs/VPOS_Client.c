@@ -1,7 +1,8 @@
 /* Stand-in for KOVAN's C:\KOVAN\VPOS_Client.dll, the card reader and the VAN approval network
    behind VPOS PlusLite (a Windows device, not available here). It exports KovanAuthPlusTotal
    with the 42 buffers of the agent's DllImport and fills only what the agent reads back.
-   KOVAN_STANDIN_ERROR=<4 digits> answers that error code with no approval number. */
+   KOVAN_STANDIN_ERROR=<4 digits> answers that error code with no approval number, except 5003
+   (IC chip unreadable) to an S3, the fallback that does not read the chip. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -50,7 +51,7 @@ int KovanAuthPlusTotal(
     if (cancel && blank(oriAuthNo, 12)) return -9;
 
     const char *error = getenv("KOVAN_STANDIN_ERROR");
-    if (error && strlen(error) == 4 && strspn(error, "0123456789") == 4)
+    if (error && strlen(error) == 4 && strspn(error, "0123456789") == 4 && (strcmp(error, "5003") || strcmp(code, "S3")))
     {
         memcpy(rError, error, 4);
         return 0;
