@@ -137,5 +137,21 @@ namespace OblaDor.Tests
             Assert.Equal(status, (string)failing.Send("/v1/cash-receipts/approve",
                 """{"request_id":"cash-receipt-0200","purpose":"consumer","identifier":"01012345678","amount":5000}""").Json["status"]);
         }
+
+        [Fact]
+        public void UnreadableIcChipFallsBackOnlyWithoutTheCancelWindow()
+        {
+            using Agent failing = new Agent(null, "5003");
+            failing.Send("/v1/device/configure", Configuration.Replace("67890\"}", "67890\",\"cancel_window\":true}"));
+            JsonNode declined = failing.Send("/v1/payments/approve",
+                """{"request_id":"ic-1","transaction_no":"T-IC-1","amount":1000}""").Json;
+            Assert.Equal("declined", (string)declined["status"]);
+            Assert.Equal("5003", (string)declined["response_code"]);
+            failing.Send("/v1/device/configure", Configuration.Replace("67890\"}", "67890\",\"cancel_window\":false}"));
+            JsonNode approved = failing.Send("/v1/payments/approve",
+                """{"request_id":"ic-2","transaction_no":"T-IC-2","amount":1000}""").Json;
+            Assert.Equal("approved", (string)approved["status"]);
+            Assert.NotEmpty((string)approved["approval_number"]);
+        }
     }
 }
