@@ -762,6 +762,8 @@ namespace OblaDor
             if (Config.Transactions.Count <= 2000) return;
             List<string> keys = Config.Transactions.Keys.Take(Config.Transactions.Count - 1500).ToList();
             foreach (string key in keys) Config.Transactions.Remove(key);
+            // Removal leaves free slots that the next entries would fill ahead of older ones: copy to keep the order.
+            Config.Transactions = new Dictionary<string, TransactionRecord>(Config.Transactions, Config.Transactions.Comparer);
         }
 
         private static string KovanTimestamp(string date, string time)

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -69,6 +71,20 @@ namespace OblaDor.Tests
             Assert.Equal("cancelled", (string)agent.Send("/v1/payments/lookup", $$"""{"approval_number":"{{approval}}"}""").Json["status"]);
             Assert.Equal("ORIGINAL_NOT_FOUND", (string)agent.Send("/v1/payments/cancel",
                 """{"request_id":"cancel-3","transaction_no":"T-NONE","amount":1000}""").Json["code"]);
+        }
+
+        [Fact]
+        public void CardCancelFindsRecentApprovalsAfterTheHistoryIsTrimmedTwice()
+        {
+            string data = Directory.CreateTempSubdirectory("kovan-agent-").FullName;
+            File.WriteAllText(Path.Combine(data, "agent-config.json"), "{\"TerminalId\":\"1234567890\",\"Transactions\":{"
+                + string.Join(",", Enumerable.Range(0, 2000).Select(i => $"\"old-{i}\":{{\"RequestId\":\"old-{i}\"}}")) + "}}");
+            // The first approval trims the 2001 entries to 1500; 501 more trim them again.
+            using Agent full = new Agent(data, null);
+            for (int i = 0; i <= 501; i++)
+                full.Send("/v1/payments/approve", $$"""{"request_id":"trim-{{i}}","transaction_no":"T-TRIM-{{i}}","amount":1000}""");
+            Assert.Equal("cancelled", (string)full.Send("/v1/payments/cancel",
+                """{"request_id":"trim-cancel","transaction_no":"T-TRIM-501","amount":1000}""").Json["status"]);
         }
 
         [Theory]
