@@ -107,9 +107,9 @@ namespace OblaDor
                     loaded.Transactions = new Dictionary<string, TransactionRecord>(StringComparer.OrdinalIgnoreCase);
                 return loaded;
             }
-            catch
+            catch (Exception error)
             {
-                return new AgentConfig();
+                throw new InvalidDataException("KOVAN Agent 설정 파일을 읽지 못했습니다: " + ConfigPath, error);
             }
         }
 

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -46,6 +47,9 @@ namespace OblaDor.Tests
             }
             Assert.Equal(401, again.Send("/health").Code);
             Assert.Equal(401, again.Send("/health", token: "other").Code);
+            string path = Path.Combine(first.DataDirectory, "agent-config.json");
+            File.WriteAllBytes(path, new byte[File.ReadAllBytes(path).Length]);
+            Assert.Throws<HttpRequestException>(() => new Agent(first.DataDirectory, null).Dispose());
         }
 
         [Fact]
