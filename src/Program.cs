@@ -220,7 +220,7 @@ namespace OblaDor
             string header = "HTTP/1.1 " + statusCode + " " + statusText + "\r\n"
                 + "Content-Type: application/json; charset=utf-8\r\n"
                 + "Content-Length: " + body.Length.ToString(CultureInfo.InvariantCulture) + "\r\n"
-                + "X-TS-Payment-Protocol: 1.0\r\n"
+                + "X-TS-Payment-Protocol: " + ProtocolVersion + "\r\n"
                 + "Cache-Control: no-store\r\n"
                 + "Connection: close\r\n\r\n";
             byte[] headerBytes = Encoding.ASCII.GetBytes(header);
