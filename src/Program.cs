@@ -299,8 +299,7 @@ namespace OblaDor
                 Config.BusinessNumber = businessNumber;
                 Config.ReaderPort = port;
                 Config.BaudRate = Integer(input, "baud_rate", 38400);
-                Dictionary<string, object> options = profile;
-                Config.CancelWindow = Boolean(options, "cancel_window", true);
+                Config.CancelWindow = Boolean(profile, "cancel_window", true);
                 string authorization;
                 if (headers.TryGetValue("Authorization", out authorization)
                     && authorization.StartsWith("Bearer ", StringComparison.Ordinal))
@@ -398,7 +397,6 @@ namespace OblaDor
                 int vat = Money(input, "vat_amount");
                 if (amount < 1 || vat > amount) throw new InvalidDataException("현금영수증 금액을 확인해주세요.");
                 EnsureReady();
-                string requestIdentifier = plan["idno"];
                 TransactionRecord journal = new TransactionRecord
                 {
                     RequestId = requestId,
@@ -423,7 +421,7 @@ namespace OblaDor
                     response = KovanNative.Execute(
                         plan["tcode"], Config.TerminalId, amount, vat, 0, 0, 0,
                         plan["original_date"], plan["original_approval"], NextSerial(),
-                        requestIdentifier, plan["halbu"]);
+                        plan["idno"], plan["halbu"]);
                 }
                 catch (Exception)
                 {
